@@ -1111,14 +1111,14 @@ namespace Sage.Reporting.Conversion.Line50
           }
         }
 
-        // This runs after every element, including elements that were not inlined, so a skipped
-        // element still gets the legacy-name rewrite.
+        // This runs after every element that was not skipped by a continue above.
         if (expression != null)
         {
           expression = ConvertExpressionInternal(expression, oExpression, null);
         }
       }
-      return expression;
+      // The legacy-name rewrite runs once more here, so it is not lost when every element was skipped.
+      return expression == null ? null : ConvertExpressionInternal(expression, oExpression, null);
     }
 
     /// <summary>
