@@ -14,8 +14,8 @@ namespace Tests
     {
         internal static string WriteLegacy(string dir, string name, int type, params string[] lines)
         {
-            Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             byte[] body = Encoding.UTF8.GetBytes(String.Join("\n", lines) + "\n");
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes("LEGACYRP").Concat(new[] { (byte)type, (byte)'\n' }).Concat(body).ToArray());
             return path;

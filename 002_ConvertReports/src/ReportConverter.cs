@@ -714,11 +714,16 @@ namespace ConvertReports
                             path = path.Substring(11);
                         }
 
-                        OutputReportType(ReportTypeFile, path);
+                        // A file that is gone gets no row, and DoConvert reports it.
+                        if (File.Exists(path))
+                            OutputReportType(ReportTypeFile, path);
 
                         string result = DoConvert(path, _Username, _Password);
-                        reportList.Items[reportList.CheckedIndices[i]] = result;
-                        reportList.SetSelected(reportList.CheckedIndices[i], true);
+                        int index = reportList.CheckedIndices[i];
+                        reportList.Items[index] = result;
+                        // Mono drops the check of a replaced item, which would shift the checked list.
+                        reportList.SetItemChecked(index, true);
+                        reportList.SetSelected(index, true);
                         errWriter.WriteLine(result);
                         // The loop runs on the UI thread, so DoEvents keeps the window repainting
                         // between files.
@@ -934,9 +939,9 @@ namespace ConvertReports
 
         private void RunConverts_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Closed through Invoke on the progress window's thread. Closing it ends ShowDialog in
-            // the constructor.
-            MethodInvoker ProgressCloser = new MethodInvoker(_ProgressWin.Close);
+            // Closed through Invoke on the progress window's thread. Setting its result ends
+            // ShowDialog in the constructor; Mono ignores Close while a message box disables it.
+            MethodInvoker ProgressCloser = new MethodInvoker(delegate { _ProgressWin.DialogResult = DialogResult.OK; });
             _ProgressWin.Invoke(ProgressCloser);
         }
 
