@@ -31,7 +31,6 @@ namespace GalvoMex
     /// exported type library.
     /// </summary>
     [System.Runtime.InteropServices.ComVisibleAttribute(false)]
-    [System.Runtime.InteropServices.TypeLibTypeAttribute(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
     public delegate void _IImportEngineEvents_ProgressEventEventHandler([System.Runtime.InteropServices.In()] double Progress);
     
     /// <summary>
@@ -54,7 +53,6 @@ namespace GalvoMex
     /// handler binding will not line up.
     /// </summary>
     [System.Runtime.InteropServices.ComVisibleAttribute(false)]
-    [System.Runtime.InteropServices.TypeLibTypeAttribute(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
     public delegate void IDataSourceEvents_ProgressEventHandler([System.Runtime.InteropServices.In()] double Progress);
     
     /// <summary>

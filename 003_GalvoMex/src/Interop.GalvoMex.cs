@@ -79,6 +79,7 @@ namespace GalvoMex
     [ComImport, Guid("C8D84AE6-9EC2-4C69-8EEC-C6BCF9FB13D3"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), ComSourceInterfaces("GalvoMex.IDataSourceEvents\0\0")]
     public class CCSVDataSourceClass : IDataSource, CCSVDataSource, IDataSourceEvents_Event, IDataSourceError
     {
+        public virtual extern event IDataSourceEvents_ProgressEventHandler Progress;
         /// <summary>
         /// Value is passed by ref as a VARIANT, so callers must supply an object variable, not a
         /// literal.
@@ -176,6 +177,7 @@ namespace GalvoMex
     [ComImport, Guid("E4BF2D69-056E-4009-87F2-44CDE2F8AAD9"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), ComSourceInterfaces("GalvoMex._IImportEngineEvents\0\0")]
     public class CImportEngineClass : IImportEngine, CImportEngine, _IImportEngineEvents_Event
     {
+        public virtual extern event _IImportEngineEvents_ProgressEventEventHandler ProgressEvent;
         /// <summary>
         /// Declared as let_ accessors rather than C# property setters, so callers assign by calling
         /// these methods; no getters are exposed for reading the values back.
