@@ -56,3 +56,45 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     copy_out(out, size, def ? def : "", &len);
     return len;
 }
+
+/* Window captions, kept per window handle. */
+#define MAX_WINDOWS 64
+static struct { void *hwnd; char *text; } captions[MAX_WINDOWS];
+
+int SetWindowText(void *hwnd, const char *text)
+{
+    int i, free_slot = -1;
+    for (i = 0; i < MAX_WINDOWS; i++) {
+        if (captions[i].hwnd == hwnd) break;
+        if (!captions[i].hwnd && free_slot < 0) free_slot = i;
+    }
+    if (i == MAX_WINDOWS) {
+        if (free_slot < 0) return 0;
+        i = free_slot;
+        captions[i].hwnd = hwnd;
+    }
+    free(captions[i].text);
+    captions[i].text = strdup(text ? text : "");
+    return 1;
+}
+
+int GetWindowText(void *hwnd, char *out, int count)
+{
+    int i, len = 0;
+    for (i = 0; i < MAX_WINDOWS; i++)
+        if (captions[i].hwnd == hwnd) {
+            copy_out(out, count, captions[i].text, &len);
+            return len;
+        }
+    copy_out(out, count, "", &len);
+    return 0;
+}
+
+/* The device context is the stand-in's memory surface: width, height, then width * height
+ * colours, row by row. Returns the colour set, or -1 outside the surface. */
+int SetPixel(int *surface, int x, int y, int color)
+{
+    if (x < 0 || y < 0 || x >= surface[0] || y >= surface[1]) return -1;
+    surface[2 + y * surface[0] + x] = color;
+    return color;
+}
