@@ -219,6 +219,29 @@ namespace Tests
         }
 
         [Fact]
+        public void PasswordAnswersALoginPromptUntilStopped()
+        {
+            var prompt = new Form { Text = "Data source Login" };
+            TextBox user = new TextBox { TabIndex = 0 }, password = new TextBox { TabIndex = 1, UseSystemPasswordChar = true };
+            Button ok = new Button { TabIndex = 2 };
+            int accepted = 0;
+            ok.Click += delegate { accepted++; prompt.Hide(); };
+            prompt.Controls.AddRange(new Control[] { password, ok, user });
+            prompt.AcceptButton = ok;
+            prompt.Show();
+            var pw = new Password("MANAGER", "secret");
+            var thread = new System.Threading.Thread(pw.EnterUsernamePassword);
+            thread.Start();
+            Pump(500);
+            pw.Stop();
+            Assert.True(thread.Join(5000));
+            Assert.Equal("MANAGER", user.Text);
+            Assert.Equal("secret", password.Text);
+            Assert.True(accepted > 0);
+            prompt.Dispose();
+        }
+
+        [Fact]
         public void TheCommandLineConvertsBehindTheProgressWindowAndKeepsExistingOutputs()
         {
             Legacy("a.srt", 0, "DataGrid");
