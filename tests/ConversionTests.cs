@@ -50,7 +50,9 @@ namespace Tests
                 "Variable=|None|AsIs|SOP_ITEM.CUM_QTY_FREE_STOCK",
                 "Variable=|None|AsIs|STOCK_CUST_PRICE.STOCK_CODE",
                 "Variable=SALES|None|AsIs|STOCK.PERIOD_SALES",
-                "Variable=|None|AsIs|CRITERIA.TRAN_PERIOD_TO");
+                "Variable=|None|AsIs|CRITERIA.TRAN_PERIOD_TO",
+                "Variable=|None|AsIs|STOCK_CUST_PRICE.CUSTOMER_PRICE",
+                "Variable=|None|AsIs|CATEGORY.ACTUAL_MTH");
 
             string box5 = Variable(report, 0).Element("Expression").Value;
             Assert.Equal("(((( AUDIT_VAT.VAT_BOX == 1) ? AUDIT_VAT.AMOUNT : 0.0) + (( AUDIT_VAT.VAT_BOX == 2) ? AUDIT_VAT.AMOUNT : 0.0)) - (( AUDIT_VAT.VAT_BOX == 4) ? AUDIT_VAT.AMOUNT : 0.0))", box5);
@@ -78,6 +80,9 @@ namespace Tests
             Assert.StartsWith("STOCK.SALES_BF     * ((CRITERIA.TRAN_PERIOD_FROM  = 0", Variable(report, 9).Element("Expression").Value);
             Assert.Equal("STOCK.PERIOD_SALES", (string)Variable(report, 9).Attribute("name"));
             Assert.StartsWith("FormatString(\"Month {0}, {1}\",CRITERIA.TRAN_PERIOD_TO,", Variable(report, 10).Element("Expression").Value);
+            Assert.EndsWith("GROUP_PRICE : RoundDP (BaseToForeign (CURRENCY.RATE, STOCK.SALES_PRICE), 2)", Variable(report, 11).Element("Expression").Value);
+            // Categories 1, 7, 8 and 9 take the credit side in the month, as they do in the year to date.
+            Assert.Contains("(CATEGORY.CATEGORY in (1, 7, 8, 9)) ?      Credit(", Variable(report, 12).Element("Expression").Value);
         }
 
         [Fact]
@@ -102,15 +107,31 @@ namespace Tests
         public void SummedCategoryValuesDependOnTheReportType()
         {
             XElement type11 = Convert(11, "Kind=DataGrid", "Page", "Section=Detail|1|12|", "Variable=|Sum|AsIs|CATEGORY.DISP_MTH",
-                "Variable=|Sum|AsIs|CATEGORY.PRIOR_YEAR_CALC_MTH", "Variable=|None|AsIs|CATEGORY.PRIOR_YEAR_CALC_MTH");
+                "Variable=|Sum|AsIs|CATEGORY.PRIOR_YEAR_CALC_MTH", "Variable=|None|AsIs|CATEGORY.PRIOR_YEAR_CALC_MTH",
+                "Variable=|None|AsIs|CATEGORY.PRIOR_YEAR_CALC_YTD");
             Assert.Equal("Sage.Expressions.Line50.CategoryHelper.CategoryValue(CATEGORY.CATEGORY)", Variable(type11, 0).Element("Expression").Value);
             Assert.Equal("None", (string)Variable(type11, 0).Attribute("function"));
             Assert.Equal("Sage.Expressions.Line50.CategoryHelper.PRIOR_YEAR_DISP_MTH(CATEGORY.CATEGORY)", Variable(type11, 1).Element("Expression").Value);
             Assert.StartsWith("((CATEGORY.CATEGORY IN (1, 2, 3, 4)) ?", Variable(type11, 2).Element("Expression").Value);
+            Assert.Contains("(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", 1, CRITERIA.TRAN_PERIOD_TO)", Variable(type11, 3).Element("Expression").Value);
+            Assert.Equal("CATEGORY.PRIOR_YEAR_CALC_YTD", (string)Variable(type11, 3).Attribute("name"));
 
             XElement type10 = Convert(10, "Kind=DataGrid", "Page", "Section=Detail|1|12|", "Variable=|Sum|AsIs|CATEGORY.DISP_MTH");
             Assert.Equal("CATEGORY.DISP_MTH", Variable(type10, 0).Element("Expression").Value);
             Assert.Equal("Sum", (string)Variable(type10, 0).Attribute("function"));
+        }
+
+        [Fact]
+        public void AReportWithoutATypeIsFinalizedAsAPlainReport()
+        {
+            Sage.Reporting.Engine.Report report = new Sage.Reporting.Engine.Report();
+            Page page = new Page();
+            report.Pages.Add(page);
+            Section section = new Section(SectionType.Detail);
+            page.Sections.Add(section);
+            section.Elements.Add(new Variable { Name = "BOX1", Expression = "AUDIT_VAT.BOX_1" });
+            new Sage.Reporting.Conversion.Line50.ConvertReport().FinalizeConversion(report);
+            Assert.Equal("(( AUDIT_VAT.VAT_BOX == 1) ? AUDIT_VAT.AMOUNT : 0.0)", ((Variable)section.Elements[0]).Expression);
         }
 
         [Fact]

@@ -49,9 +49,9 @@ namespace Sage.Reporting.Conversion.Line50
     {
       bool bPeriodFieldFound = false;
 
-      // The Type attribute must be present and must be an integer. The value is stored because
-      // ConvertExpressionInternal branches on 12.
-      _ReportType = Convert.ToInt32(report.QueryAttributes["Type"].Value);
+      // The Type attribute, when present, must be an integer; a missing one counts as 0. The value
+      // is stored because ConvertExpressionInternal branches on 12.
+      _ReportType = report.QueryAttributes.Contains("Type") ? Convert.ToInt32(report.QueryAttributes["Type"].Value) : 0;
 
       // Select-criterion lookups are filled in before any expression work, and do not depend on
       // it.
@@ -345,7 +345,7 @@ namespace Sage.Reporting.Conversion.Line50
         ReplaceExpressionDP(2, ref expression, "CATEGORY.RAW_BF", "Sum(NOMINAL_LEDGER.BALANCE_BF) ");
         ReplaceExpressionDP(2, ref expression, "CATEGORY.RAW_YTD", "Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO)");
         ReplaceExpressionDP(2, ref expression, "CATEGORY.RAW_BF_YTD", " NOMINAL_LEDGER.BALANCE_BF +  Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO)");
-        ReplaceExpressionDP(2, ref expression, "CATEGORY.ACTUAL_MTH", " ((CATEGORY.FLAG_ASSET_LIABILITY = 0) ?   Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) :   ((CATEGORY.CATEGORY in (1, 7, 8, 9)) ?      Debit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO)) :     Credit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO)))) ");
+        ReplaceExpressionDP(2, ref expression, "CATEGORY.ACTUAL_MTH", " ((CATEGORY.FLAG_ASSET_LIABILITY = 0) ?   Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) :   ((CATEGORY.CATEGORY in (1, 7, 8, 9)) ?      Credit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO)) :     Debit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO)))) ");
         ReplaceExpressionDP(2, ref expression, "CATEGORY.ACTUAL_BF", "SUM(CATEGORY.ACTUAL_MTH)");
         ReplaceExpressionDP(2, ref expression, "CATEGORY.ACTUAL_YTD", " ((CATEGORY.FLAG_ASSET_LIABILITY = 0) ?   Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) :   ((CATEGORY.CATEGORY in (1, 7, 8, 9)) ?      Credit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO)) :     Debit(Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO)))) ");
         ReplaceExpressionDP(2, ref expression, "CATEGORY.ACTUAL_BF_YTD", "(CATEGORY.FLAG_ASSET_LIABILITY = 0) ?      (NOMINAL_LEDGER.BALANCE_BF + CATEGORY.ACTUAL_YTD) :Debit(NOMINAL_LEDGER.BALANCE_BF + CATEGORY.ACTUAL_YTD)");
@@ -549,8 +549,9 @@ namespace Sage.Reporting.Conversion.Line50
 
         if (expression == "CATEGORY.PRIOR_YEAR_CALC_YTD" && oExpression is EngineModel.Variable && ((EngineModel.Variable)oExpression).Function == EngineModel.VariableFunction.None)
         {
-          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_CALC_YTD", "((CATEGORY.CATEGORY IN (1, 2, 3, 4)) ? Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) : 0.0)");
+          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_CALC_YTD", "((CATEGORY.CATEGORY IN (1, 2, 3, 4)) ? Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) : 0.0)");
           ((EngineModel.Variable)oExpression).Function = EngineModel.VariableFunction.None;
+          ((IElement)oExpression).Name = "CATEGORY.PRIOR_YEAR_CALC_YTD";
         }
         else if (expression == "CATEGORY.PRIOR_YEAR_CALC_YTD" && oExpression is EngineModel.Variable && ((EngineModel.Variable)oExpression).Function == EngineModel.VariableFunction.Sum)
         {
@@ -631,8 +632,8 @@ namespace Sage.Reporting.Conversion.Line50
           else
           {
             ReplaceExpressionDP(2, ref expression, "CATEGORY.SUM_PL_YTD", "Reversed(Sage.Expressions.Line50.CategoryHelper.SUM_PL_YTD(CATEGORY.CATEGORY))");
-            ((IElement)oExpression).Name = "CATEGORY.SUM_PL_YTD";
           }
+          ((IElement)oExpression).Name = "CATEGORY.SUM_PL_YTD";
         }
 
         /*
@@ -1000,7 +1001,7 @@ namespace Sage.Reporting.Conversion.Line50
         ** # SPECIAL_PRICE = NULL ? GROUP_PRICE = NULL ? exchg(STOCK.SALES_PRICE, CURRENCY.RATE, 2) : GROUP_PRICE : SPECIAL_PRICE
         **      SPECIAL_PRICE<>NULL ? SPECIAL_PRICE : GROUP_PRICE<>NULL ? GROUP_PRICE : RoundDP(BaseToForeign(CURRENCY.RATE, STOCK.SALES_PRICE), 2)
         */
-        ReplaceExpression(ref expression, "STOCK_CUST_PRICE.CUSTOMER_PRICE", "SPECIAL_PRICE<>NULL ? SPECIAL_PRICE : GROUP_PRICE<>NULL ? GROUP_PRICE : RoundDP (BaseToForeign (CURRENCY.RATE, STOCK.SALES_PRICE), 2))");
+        ReplaceExpression(ref expression, "STOCK_CUST_PRICE.CUSTOMER_PRICE", "SPECIAL_PRICE<>NULL ? SPECIAL_PRICE : GROUP_PRICE<>NULL ? GROUP_PRICE : RoundDP (BaseToForeign (CURRENCY.RATE, STOCK.SALES_PRICE), 2)");
 
         /*
         ** # SPECIAL_PRICE = NULL ? GROUP_PRICE = NULL ? "" : "P" : “S” 
@@ -1033,7 +1034,7 @@ namespace Sage.Reporting.Conversion.Line50
         **  PROJECT_RESOURCE.REFERENCE == null OR PROJECT_RESOURCE.REFERENCE <> ""
         */
         if( expression.Contains("PROJECT_RESOURCE.REFERENCE <> \"\""))
-          expression = expression.Replace("PROJECT_RESOURCE.REFERENCE <> \"\"","(PROJECT_RESOURCE.REFERENCE <>  \"\" or PROJECT_RESOURCE.REFERENCE <> null)");
+          expression = expression.Replace("PROJECT_RESOURCE.REFERENCE <> \"\"","(PROJECT_RESOURCE.REFERENCE <>  \"\" or PROJECT_RESOURCE.REFERENCE == null)");
       } while (_iChangeCount > 0);
 
       return expression;
@@ -1110,14 +1111,9 @@ namespace Sage.Reporting.Conversion.Line50
             expression = oRegex.Replace(expression, m => m.Groups[1].Value + supplierExpression + m.Groups[2].Value);
           }
         }
-
-        // This runs after every element that was not skipped by a continue above.
-        if (expression != null)
-        {
-          expression = ConvertExpressionInternal(expression, oExpression, null);
-        }
       }
-      // The legacy-name rewrite runs once more here, so it is not lost when every element was skipped.
+      // The legacy-name rewrite runs once, after every element, so it is not lost when every
+      // element was skipped or the collection is empty.
       return expression == null ? null : ConvertExpressionInternal(expression, oExpression, null);
     }
 
