@@ -186,6 +186,12 @@ namespace Tests
             // The batch used the credentials of the registered data source.
             Assert.Equal("MANAGER", typeof(ReportConverter).GetField("_Username", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form));
             Assert.True(Control<Button>("cmdConvert").Enabled);
+
+            // Pressed again, converted entries convert anew and failed ones, whose text is no path, are reported.
+            Click("cmdConvert");
+            Assert.Equal(results.Take(6), Items().Take(6));
+            Assert.Equal("Unable to find report file: " + results[6], Items()[6]);
+            Assert.True(Control<Button>("cmdConvert").Enabled);
         }
 
         [Fact]
@@ -255,7 +261,7 @@ namespace Tests
             System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try
             {
-                _form = new ReportConverter(new[] { "/UMANAGER", "/P", "a.srt", "b.sly", "c.scc" });
+                _form = new ReportConverter(new[] { "/UMANAGER", "/P", "a.srt", "b.sly", "c.scc", "d.srt" });
             }
             finally
             {
@@ -263,10 +269,11 @@ namespace Tests
                 Environment.CurrentDirectory = cwd;
             }
             Assert.True(_form.IsDisposed);
-            Assert.Equal(2, _dialogs.Count);
+            Assert.Equal(3, _dialogs.Count);
             Assert.Equal("DataGrid", (string)XElement.Load(Path.Combine(_dir, "a.report")).Attribute("kind"));
             Assert.Equal("kept", File.ReadAllText(Path.Combine(_dir, "b.layout")));
-            Assert.True(File.Exists(Path.Combine(_dir, "Convert.log")));
+            // Each result is logged and shown once, in order, though the worker goes on to the next file.
+            Assert.Equal(new[] { "Converted: a.srt", "File b.layout already exists", "Unable to find report file: d.srt" }, File.ReadAllLines(Path.Combine(_dir, "Convert.log")));
         }
 
         XElement ConvertWith(params string[] lines)

@@ -276,7 +276,7 @@ namespace ConvertReports
                             pReport.Sorts += ", CATEGORY.FLAG_ASSET_LIABILITY ASC, NOMINAL_LEDGER.ACCOUNT_REF ASC ";
                         }
                     }
-                    pReport.DataGroups.GroupExpression += ", CATEGORY.FLAG_ASSET_LIABILITY, NOMINAL_LEDGER.ACCOUNT_REF";
+                    pReport.DataGroups.GroupExpression += (String.IsNullOrEmpty(pReport.DataGroups.GroupExpression) ? "" : ", ") + "CATEGORY.FLAG_ASSET_LIABILITY, NOMINAL_LEDGER.ACCOUNT_REF";
                 }
             }
 
@@ -589,7 +589,7 @@ namespace ConvertReports
             }
             if (_bCLI)                
             {
-                using (TextWriter errWriter = new StreamWriter(Directory.GetCurrentDirectory() + "\\Convert.log", true))
+                using (_errWriter = new StreamWriter(Directory.GetCurrentDirectory() + "\\Convert.log", true))
                 {
                     _ProgressWin = new SingleProgress();
 
@@ -792,6 +792,7 @@ namespace ConvertReports
             {
                 // Takes the key's default value.
                 txtPath.Text = programPath.GetValue("").ToString();
+                programPath.Close();
             }
             UpdateList();
         }
@@ -925,17 +926,19 @@ namespace ConvertReports
             foreach (string path in _args)
             {
                 // Skips /U and /P entries and files whose extension is exactly ".scc". Each result
-                // reaches the UI thread through _Result, and the progress value is always 0.
+                // reaches the UI thread as the progress report's state, and the progress value is
+                // always 0.
                 if ((!path.StartsWith("/U")) && (!path.StartsWith("/P")) && (Path.GetExtension(path) != ".scc"))
                 {
                     _Result = DoConvert(path, _Username, _Password);
-                    RunConverts.ReportProgress(0);
+                    RunConverts.ReportProgress(0, _Result);
                 }
             }
         }
 
         private SingleProgress _ProgressWin;
         string _Result;
+        TextWriter _errWriter;
 
         private void RunConverts_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -947,8 +950,9 @@ namespace ConvertReports
 
         private void RunConverts_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            // One message box per converted argument.
-            MessageBox.Show(this, _Result);
+            // One log line and one message box per converted argument.
+            _errWriter.WriteLine(e.UserState);
+            MessageBox.Show(this, (string)e.UserState);
         }
     }
 
