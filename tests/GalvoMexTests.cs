@@ -36,6 +36,8 @@ namespace Tests
             var first = new List<double>();
             var second = new List<double>();
             _IImportEngineEvents_ProgressEventEventHandler firstHandler = first.Add;
+            // Removing before any handler was added changes nothing.
+            events.ProgressEvent -= firstHandler;
             events.ProgressEvent += firstHandler;
             events.ProgressEvent += second.Add;
             events.ProgressEvent += firstHandler;
@@ -61,11 +63,20 @@ namespace Tests
         {
             var events = Provider<IDataSourceEvents_Event>(_source);
             var read = new List<double>();
+            events.Progress -= read.Add;
             events.Progress += read.Add;
             events.Progress += p => { };
             _source.Read(_file);
             Assert.Equal(Thirds, read);
             Assert.Equal(1, _source.Lookups);
+        }
+
+        // The component's vtable holds the base members first, the sink fields' getter and setter among them.
+        [Fact]
+        public void TheDerivedTransformationKeepsTheBaseSlots()
+        {
+            Assert.Equal(new[] { "Load", "get_SinkFields", "set_SinkFields", "Transform", "TransformErrorField" },
+                typeof(ITransformation2).GetMethods().Select(m => m.Name));
         }
 
         // Releasing the connection point needs COM, which Mono on Linux lacks: the sinks are

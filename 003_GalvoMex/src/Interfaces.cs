@@ -299,6 +299,18 @@ namespace GalvoMex
         [System.Runtime.InteropServices.DispIdAttribute(1)]
         new void Load([System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] MSXML2.IXMLDOMDocument2 Schema);
         
+        [System.Runtime.InteropServices.DispIdAttribute(2)]
+        new CFields SinkFields
+        {
+            [System.Runtime.InteropServices.DispIdAttribute(2)]
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
+            get;
+            [System.Runtime.InteropServices.DispIdAttribute(2)]
+            [param: System.Runtime.InteropServices.In()]
+            [param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
+            set;
+        }
+        
         [System.Runtime.InteropServices.DispIdAttribute(3)]
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
         new CRecords Transform([System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] CRecords Source, [System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] CErrors Errors);

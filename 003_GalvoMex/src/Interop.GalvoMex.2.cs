@@ -51,6 +51,9 @@ namespace GalvoMex {
     System.Threading.Monitor.Enter(this);
     try
     {
+      // No sink is listed before the first add or after the last remove.
+      if (m_aEventSinkHelpers == null)
+        return;
       int count = m_aEventSinkHelpers.Count;
       for (int index = 0; index < count; ++index)
       {
@@ -137,6 +140,9 @@ namespace GalvoMex {
     System.Threading.Monitor.Enter(this);
     try
     {
+      // No sink is listed before the first add or after the last remove.
+      if (m_aEventSinkHelpers == null)
+        return;
       int count = m_aEventSinkHelpers.Count;
       for (int index = 0; index < count; ++index)
       {

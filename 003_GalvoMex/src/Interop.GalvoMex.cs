@@ -208,6 +208,8 @@ namespace GalvoMex
     {
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(1)]
         public virtual extern void Load([In, MarshalAs(UnmanagedType.Interface)] MSXML2.IXMLDOMDocument2 Schema);
+        [DispId(2)]
+        public virtual extern CFields SinkFields { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(2)] [return: MarshalAs(UnmanagedType.Interface)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(2)] [param: In, MarshalAs(UnmanagedType.Interface)] set; }
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(3)]
         [return: MarshalAs(UnmanagedType.Interface)]
         public virtual extern CRecords Transform([In, MarshalAs(UnmanagedType.Interface)] CRecords Source, [In, MarshalAs(UnmanagedType.Interface)] CErrors Errors);
@@ -221,8 +223,7 @@ namespace GalvoMex
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         extern void ITransformation.Load([In, MarshalAs(UnmanagedType.Interface)] MSXML2.IXMLDOMDocument2 Schema);
         /// <summary>
-        /// Exposed only through ITransformation, so callers holding a CTransformationClass must
-        /// cast to that interface to set or read the sink fields.
+        /// The same property as the public SinkFields, reached through ITransformation.
         /// </summary>
         extern CFields ITransformation.SinkFields
         {
