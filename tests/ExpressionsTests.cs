@@ -189,7 +189,8 @@ namespace Tests
             Assert.Equal(9.99, prices.CalculatePrice(1, 0, 1.2, 40, 50, true, 9.99, 2, up));
             Assert.Equal(60.0, prices.CalculatePrice((int)Prices.PricingMethod.PL_MARKUPCOST, 25, 1.2, 40, 50, false, 0, 2, nearest), 9);
             Assert.Equal(50.0, prices.CalculatePrice(1, 0, 0, 40, 50, false, 0, 2, nearest), 9);
-            Assert.Equal(72.0, prices.CalculateCustomerListPrice(1, 0, 1.2, 40, 50, false, 0, 2, true, nearest), 9);
+            // The rate applies once, to the price worked out in base currency.
+            Assert.Equal(60.0, prices.CalculateCustomerListPrice(1, 0, 1.2, 40, 50, false, 0, 2, true, nearest), 9);
             Assert.Equal(60.0, prices.CalculateCustomerListPrice(1, 0, 1.2, 40, 50, false, 0, 2, false, nearest), 9);
             Assert.Equal(50.0, prices.CalculateCustomerListPrice(1, 0, 0, 40, 50, false, 0, 2, true, nearest), 9);
         }

@@ -22,7 +22,7 @@ namespace Sage.Expressions.Line50
 			}
 			// Only periods 1 to 12 are accepted. Period 0 (brought forward) and 13 (future) have
 			// no date.
-			throw new System.ArgumentOutOfRangeException("Period must be between 1 and 12");
+			throw new System.ArgumentOutOfRangeException("Period", "Period must be between 1 and 12");
 		}
 
 		/// <summary>

@@ -92,7 +92,8 @@ namespace Sage.Expressions.Line50
             if (ExchangeRate < 0.0000005)
                 ExchangeRate = 1;
 
-            double price = CalculatePrice(iType, value, ExchangeRate, PurchasePrice, SalesPrice, bHasStaticPrices, StaticPrice, iDP, rounder);
+            // A price to be converted is worked out in base currency, so the rate applies once.
+            double price = CalculatePrice(iType, value, ConvertCurrency ? 1 : ExchangeRate, PurchasePrice, SalesPrice, bHasStaticPrices, StaticPrice, iDP, rounder);
 
             if (ConvertCurrency)
             {
