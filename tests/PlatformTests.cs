@@ -163,6 +163,8 @@ namespace Tests
             Assert.Equal(Color.White.ToArgb(), rendered.GetPixel(19, 11).ToArgb());
             using (var saved = Image.FromStream(new MemoryStream(_shell.SaveSplash())))
                 Assert.Equal(new Size(500, 300), saved.Size);
+            // A native caller reads the size through the picture's vtable, where the width comes first.
+            Assert.Equal(new[] { "get_Handle", "get_hPal", "get_Type", "get_Width", "get_Height", "Render" }, typeof(IPicture).GetMethods().Take(6).Select(m => m.Name));
         }
 
         [Fact]

@@ -253,7 +253,10 @@ public abstract partial class Application
 
 		try
 		{
-			Image image = Image.FromStream (stream);
+			// The image is decoded from an in-memory copy, which it keeps for its lifetime.
+			MemoryStream copy = new MemoryStream ();
+			stream.CopyTo (copy);
+			Image image = Image.FromStream (copy);
 			Bitmap bitmap = image as Bitmap;
 
 			if (bitmap == null)
@@ -274,8 +277,8 @@ public abstract partial class Application
 		}
 		finally
 		{
-			// The stream is closed even when validation throws; the bitmap is kept by the wrapper
-			// after the stream closes.
+			// The stream is closed even when validation throws; the bitmap kept by the wrapper
+			// reads from its own copy.
 			stream.Close ();
 		}
 	}
@@ -363,6 +366,7 @@ public abstract partial class Application
 		// The image height is passed for both dimensions, so each command image is treated as a
 		// square whose side is the strip height; a 160x16 strip yields ten 16x16 images.
 		oIS.LoadFromStream ((CalbeTroPlatformUIInterfaces.IStream) byteStream, commands, image.Height, image.Height, state);
+		image.Dispose ();
 	}
 
 	// ISBDApplication::OnActivate
@@ -1714,8 +1718,8 @@ public partial class ImageWrapper
 				// Maps each destination pixel back into the source rectangle by linear scaling;
 				// with cx=20 and cxSrc=10, destination columns x..x+19 read source columns
 				// xSrc..xSrc+9, each twice.
-				int		iXTarget = (iX + xSrc - x) * cxSrc / cx;
-				int		iYTarget = (iY + ySrc - y) * cySrc / cy;
+				int		iXTarget = xSrc + (iX - x) * cxSrc / cx;
+				int		iYTarget = ySrc + (iY - y) * cySrc / cy;
 
 				// ToWin32 gives the COLORREF layout that SetPixel expects, not the ARGB layout of
 				// Color.ToArgb.

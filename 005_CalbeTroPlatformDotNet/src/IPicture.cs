@@ -17,8 +17,8 @@ namespace CalbeTro.Platform.DotNet
 		IntPtr	Handle									{ get; }
 		void	get_hPal(ref IntPtr hPal);
 		short	Type									{ get; }
-		int		Height									{ get; }
 		int		Width									{ get; }
+		int		Height									{ get; }
 		/// <summary>
 		/// Rectangle is passed by reference to stand in for the native bounds pointer.
 		/// </summary>
