@@ -930,14 +930,12 @@ namespace ConvertReports
                 // always 0.
                 if ((!path.StartsWith("/U")) && (!path.StartsWith("/P")) && (Path.GetExtension(path) != ".scc"))
                 {
-                    _Result = DoConvert(path, _Username, _Password);
-                    RunConverts.ReportProgress(0, _Result);
+                    RunConverts.ReportProgress(0, DoConvert(path, _Username, _Password));
                 }
             }
         }
 
         private SingleProgress _ProgressWin;
-        string _Result;
         TextWriter _errWriter;
 
         private void RunConverts_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
