@@ -75,9 +75,9 @@ namespace Sage.Reporting.Conversion.Line50
             {
               expr = iReportEl as IExpression;
               //ExpandExpressionReferences here.
-              foreach (ISection iSection2 in page.Sections)
+              foreach (ISection iReferenceSection in page.Sections)
               {
-                expr.Expression = ExpandExpressionReferences(expr.Expression, expr, iSection2.Elements, report);
+                expr.Expression = ExpandExpressionReferences(expr.Expression, expr, iReferenceSection.Elements, report);
                 // Any reference to the period criteria means the report needs a TRAN_PERIOD
                 // criterion. The check is repeated after each section's expansion.
                 if (expr.Expression.Contains("PERIOD_FROM") || expr.Expression.Contains("PERIOD_TO"))
@@ -159,17 +159,17 @@ namespace Sage.Reporting.Conversion.Line50
         // rather than from the collection being enumerated.
         List<IReportElement> aReportElements = new List<IReportElement>();
 
-        foreach (IReportElement iReportEl1 in iSectionDet.Elements)
-          aReportElements.Add(iReportEl1);
+        foreach (IReportElement iReportEl in iSectionDet.Elements)
+          aReportElements.Add(iReportEl);
 
-        foreach (IReportElement iReportEl2 in aReportElements)
-          iGroupFtr.Elements.Add(iReportEl2);
+        foreach (IReportElement iReportEl in aReportElements)
+          iGroupFtr.Elements.Add(iReportEl);
 
         iGroupFtr.Dimension = iSectionDet.Dimension;
 
-        foreach(IReportElement iReportEl2 in aReportElements)
+        foreach(IReportElement iReportEl in aReportElements)
         {
-          EngineModel.Variable variableEl = iReportEl2 as EngineModel.Variable;
+          EngineModel.Variable variableEl = iReportEl as EngineModel.Variable;
           if( variableEl != null )
           {
             if( !String.IsNullOrEmpty(variableEl.Name))
@@ -192,9 +192,9 @@ namespace Sage.Reporting.Conversion.Line50
         // footer.
         iSectionSummary = iSections[iSections.IndexOf(iGroupFtr) + 1];
 
-        foreach (IReportElement iReportEl2 in iSectionSummary.Elements)
+        foreach (IReportElement iReportEl in iSectionSummary.Elements)
         {
-          EngineModel.Variable variableEl = iReportEl2 as EngineModel.Variable;
+          EngineModel.Variable variableEl = iReportEl as EngineModel.Variable;
           if(variableEl != null && variableEl.Function == EngineModel.VariableFunction.Sum)
           {
             // Summary sums are evaluated once per footer, meaning once per category, instead of
@@ -268,7 +268,7 @@ namespace Sage.Reporting.Conversion.Line50
     {
       // This is shared by the DISP_*, BF_YTD and PRIOR_YEAR rewrites below. The leading and
       // trailing spaces keep it apart from the text it is spliced between.
-      string strRewrittenCategory = " (CATEGORY.FLAG_ASSET_LIABILITY = 1) ";
+      string strAssetLiability = " (CATEGORY.FLAG_ASSET_LIABILITY = 1) ";
 
       // A null element means there is no target for the decimal-place and name updates. The text
       // is returned unchanged, so ConvertExpression and the four-argument expansion called without
@@ -359,15 +359,15 @@ namespace Sage.Reporting.Conversion.Line50
           // NOMINAL_LEDGER instead.
           if (_ReportType == 12)
           {
-            string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (2, 3, 4, 7, 8, 9)) ";
-            string strMTHBalance = "(AUDIT_JOURNAL.DATE = null or AUDIT_JOURNAL.DATE < CRITERIA.TRAN_DATE_FROM or AUDIT_JOURNAL.DATE > CRITERIA.TRAN_DATE_TO or AUDIT_JOURNAL.TRAN_NUMBER < CRITERIA.TRAN_NUMBER_FROM or AUDIT_JOURNAL.TRAN_NUMBER > CRITERIA.TRAN_NUMBER_TO)";
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.Add(false, CATEGORY.CATEGORY, "+strMTHBalance+" ? 0.0 : "+strRewrittenCategory+" ? ( "+aRewrittenCategoryXYZ+" ? Debit(Reversed(AUDIT_JOURNAL.AMOUNT)) : Debit(AUDIT_JOURNAL.AMOUNT)) : ("+aRewrittenCategoryXYZ+" ? Reversed (AUDIT_JOURNAL.AMOUNT) : (AUDIT_JOURNAL.AMOUNT)), 0.0) ");
+            string strCategories = " (CATEGORY.CATEGORY in (2, 3, 4, 7, 8, 9)) ";
+            string strOutsideDateRange = "(AUDIT_JOURNAL.DATE = null or AUDIT_JOURNAL.DATE < CRITERIA.TRAN_DATE_FROM or AUDIT_JOURNAL.DATE > CRITERIA.TRAN_DATE_TO or AUDIT_JOURNAL.TRAN_NUMBER < CRITERIA.TRAN_NUMBER_FROM or AUDIT_JOURNAL.TRAN_NUMBER > CRITERIA.TRAN_NUMBER_TO)";
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.Add(false, CATEGORY.CATEGORY, "+strOutsideDateRange+" ? 0.0 : "+strAssetLiability+" ? ( "+strCategories+" ? Debit(Reversed(AUDIT_JOURNAL.AMOUNT)) : Debit(AUDIT_JOURNAL.AMOUNT)) : ("+strCategories+" ? Reversed (AUDIT_JOURNAL.AMOUNT) : (AUDIT_JOURNAL.AMOUNT)), 0.0) ");
           }
           else
           {
-            string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
-            string aRewrittenPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) ";
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.Add(false, CATEGORY.CATEGORY, ("+aRewrittenCategoryXYZ+" ?  ( "+strRewrittenCategory+" ?   Debit (Reversed( "+aRewrittenPeriodAggregate +")) :          Reversed( "+aRewrittenPeriodAggregate + ")) :  ( "+strRewrittenCategory+" ?   Debit ( "+aRewrittenPeriodAggregate+") : "+aRewrittenPeriodAggregate+")), NOMINAL_LEDGER.BALANCE_BF) ");
+            string strCategories = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
+            string strPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) ";
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.Add(false, CATEGORY.CATEGORY, ("+strCategories+" ?  ( "+strAssetLiability+" ?   Debit (Reversed( "+strPeriodAggregate +")) :          Reversed( "+strPeriodAggregate + ")) :  ( "+strAssetLiability+" ?   Debit ( "+strPeriodAggregate+") : "+strPeriodAggregate+")), NOMINAL_LEDGER.BALANCE_BF) ");
           }
           ((IElement)oExpression).Name = "CATEGORY.DISP_MTH";
           // Line50 criteria expect 2 decimal places
@@ -401,15 +401,15 @@ namespace Sage.Reporting.Conversion.Line50
         {
           if (_ReportType == 12)
           {
-            string aRewrittenCategory = " (CATEGORY.CATEGORY in (1, 5, 6, 7, 8)) ";
-            string aGLPeriod = "(AUDIT_JOURNAL.DATE = null or AUDIT_JOURNAL.DATE < DateFromPeriod(1) or AUDIT_JOURNAL.DATE > CRITERIA.TRAN_DATE_TO or AUDIT_JOURNAL.TRAN_NUMBER < CRITERIA.START_TRAN_NUMBER)";
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_YTD", "(Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, " + aGLPeriod + " ? 0.0 : " + aRewrittenCategory +" ? Reversed (AUDIT_JOURNAL.AMOUNT - CATEGORY.BALANCE_BF) : (AUDIT_JOURNAL.AMOUNT - CATEGORY.BALANCE_BF), 0.0))");
+            string strCategories = " (CATEGORY.CATEGORY in (1, 5, 6, 7, 8)) ";
+            string strOutsideYearToDate = "(AUDIT_JOURNAL.DATE = null or AUDIT_JOURNAL.DATE < DateFromPeriod(1) or AUDIT_JOURNAL.DATE > CRITERIA.TRAN_DATE_TO or AUDIT_JOURNAL.TRAN_NUMBER < CRITERIA.START_TRAN_NUMBER)";
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_YTD", "(Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, " + strOutsideYearToDate + " ? 0.0 : " + strCategories +" ? Reversed (AUDIT_JOURNAL.AMOUNT - CATEGORY.BALANCE_BF) : (AUDIT_JOURNAL.AMOUNT - CATEGORY.BALANCE_BF), 0.0))");
           }
           else
           {
-            string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
-            string aRewrittenPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ";
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_YTD", "Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, (" + aRewrittenCategoryXYZ + " ?  ( " + strRewrittenCategory + " ?   Debit (Reversed( " + aRewrittenPeriodAggregate + ")) :          Reversed( " + aRewrittenPeriodAggregate + ")) :  ( " + strRewrittenCategory + " ?   Debit ( " + aRewrittenPeriodAggregate + ") : " + aRewrittenPeriodAggregate + ")), NOMINAL_LEDGER.BALANCE_BF) ");
+            string strCategories = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
+            string strPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ";
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_YTD", "Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, (" + strCategories + " ?  ( " + strAssetLiability + " ?   Debit (Reversed( " + strPeriodAggregate + ")) :          Reversed( " + strPeriodAggregate + ")) :  ( " + strAssetLiability + " ?   Debit ( " + strPeriodAggregate + ") : " + strPeriodAggregate + ")), NOMINAL_LEDGER.BALANCE_BF) ");
           }
           ((IElement)oExpression).Name = "CATEGORY.DISP_YTD";
         }
@@ -418,8 +418,8 @@ namespace Sage.Reporting.Conversion.Line50
         {
           if (_ReportType == 12)
           {
-            string aRewrittenCategory = " (CATEGORY.CATEGORY in (2, 3, 4, 7, 8, 9)) ";
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_BF_YTD", "(Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, "+strRewrittenCategory+" ? ( "+aRewrittenCategory+" ? Debit(Reversed(AUDIT_JOURNAL.AMOUNT)) : Debit(AUDIT_JOURNAL.AMOUNT)) : ("+aRewrittenCategory+" ? Reversed (AUDIT_JOURNAL.AMOUNT) :  (AUDIT_JOURNAL.AMOUNT)), CATEGORY.BALANCE_BF))");
+            string strCategories = " (CATEGORY.CATEGORY in (2, 3, 4, 7, 8, 9)) ";
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_BF_YTD", "(Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, "+strAssetLiability+" ? ( "+strCategories+" ? Debit(Reversed(AUDIT_JOURNAL.AMOUNT)) : Debit(AUDIT_JOURNAL.AMOUNT)) : ("+strCategories+" ? Reversed (AUDIT_JOURNAL.AMOUNT) :  (AUDIT_JOURNAL.AMOUNT)), CATEGORY.BALANCE_BF))");
             ((IElement)oExpression).Name = "CATEGORY.DISP_BF_YTD";
           }
           else
@@ -427,9 +427,9 @@ namespace Sage.Reporting.Conversion.Line50
             // Here the name is set before the replacement, while expression still holds the legacy
             // name. The type-12 branch sets it afterwards from a literal, and ends up with the
             // same name.
-            string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
+            string strCategories = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
             ((IElement)oExpression).Name = expression;
-            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_BF_YTD", "Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, " + strRewrittenCategory + " ? ("  + aRewrittenCategoryXYZ + " ?    Credit(NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO))  :    Debit (NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO))) : ("+aRewrittenCategoryXYZ+" ?   Reversed ( NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ) :            ( NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) )), NOMINAL_LEDGER.BALANCE_BF)");
+            ReplaceExpressionDP(2, ref expression, "CATEGORY.DISP_BF_YTD", "Sage.Expressions.Line50.CategoryHelper.Add(true, CATEGORY.CATEGORY, " + strAssetLiability + " ? ("  + strCategories + " ?    Credit(NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO))  :    Debit (NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO))) : ("+strCategories+" ?   Reversed ( NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ) :            ( NOMINAL_LEDGER.BALANCE_BF + Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.BALANCE_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) )), NOMINAL_LEDGER.BALANCE_BF)");
           }
         }
 
@@ -561,17 +561,17 @@ namespace Sage.Reporting.Conversion.Line50
 
         if (expression == "CATEGORY.PRIOR_YEAR_DISP_MTH" && oExpression is EngineModel.Variable && ((EngineModel.Variable)oExpression).Function == EngineModel.VariableFunction.None)
         {
-          string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
-          string aRewrittenPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) ";
-          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.AddPriorYear(false, CATEGORY.CATEGORY, (" + aRewrittenCategoryXYZ + " ?  ( " + strRewrittenCategory + " ?   Debit (( " + aRewrittenPeriodAggregate + ")) :          ( " + aRewrittenPeriodAggregate + ")) :  ( " + strRewrittenCategory + " ?   Debit (( " + aRewrittenPeriodAggregate + ")) :          ( " + aRewrittenPeriodAggregate + ")))) ");
+          string strCategories = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
+          string strPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", CRITERIA.TRAN_PERIOD_FROM, CRITERIA.TRAN_PERIOD_TO) ";
+          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_DISP_MTH", "Sage.Expressions.Line50.CategoryHelper.AddPriorYear(false, CATEGORY.CATEGORY, (" + strCategories + " ?  ( " + strAssetLiability + " ?   Debit (( " + strPeriodAggregate + ")) :          ( " + strPeriodAggregate + ")) :  ( " + strAssetLiability + " ?   Debit (( " + strPeriodAggregate + ")) :          ( " + strPeriodAggregate + ")))) ");
           ((IElement)oExpression).Name = "CATEGORY.PRIOR_YEAR_DISP_MTH";
         }
 
         if (expression == "CATEGORY.PRIOR_YEAR_DISP_YTD" && oExpression is EngineModel.Variable && ((EngineModel.Variable)oExpression).Function == EngineModel.VariableFunction.None)
         {
-          string aRewrittenCategoryXYZ = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
-          string aRewrittenPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ";
-          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_DISP_YTD", "Sage.Expressions.Line50.CategoryHelper.AddPriorYear(true, CATEGORY.CATEGORY, (" + aRewrittenCategoryXYZ + " ?  ( " + strRewrittenCategory + " ?   Debit (( " + aRewrittenPeriodAggregate + ")) :          ( " + aRewrittenPeriodAggregate + ")) :  ( " + strRewrittenCategory + " ?   Debit ( " + aRewrittenPeriodAggregate + ") : " + aRewrittenPeriodAggregate+ "))) ");
+          string strCategories = " (CATEGORY.CATEGORY in (1, 7, 8, 9)) ";
+          string strPeriodAggregate = " Sage.Expressions.Line50.Period.PeriodAggregate(\"NOMINAL_LEDGER.PRIOR_YR_MTH\", 1, CRITERIA.TRAN_PERIOD_TO) ";
+          ReplaceExpressionDP(2, ref expression, "CATEGORY.PRIOR_YEAR_DISP_YTD", "Sage.Expressions.Line50.CategoryHelper.AddPriorYear(true, CATEGORY.CATEGORY, (" + strCategories + " ?  ( " + strAssetLiability + " ?   Debit (( " + strPeriodAggregate + ")) :          ( " + strPeriodAggregate + ")) :  ( " + strAssetLiability + " ?   Debit ( " + strPeriodAggregate + ") : " + strPeriodAggregate+ "))) ");
           ((IElement)oExpression).Name = "CATEGORY.PRIOR_YEAR_DISP_YTD";
         }
 
@@ -1060,7 +1060,7 @@ namespace Sage.Reporting.Conversion.Line50
     private string ExpandExpressionReferences(string expression, IExpression oExpression, IReportElements elements, IReport report)
     {
       System.Text.RegularExpressions.Regex oRegex;
-      String aReferenceExpr;
+      String strEscapedName;
       foreach (IReportElement oExpr in elements)
       {
         if (oExpr is IExpression &&
@@ -1090,7 +1090,7 @@ namespace Sage.Reporting.Conversion.Line50
           }
 
           // Anchor string to avoid matching longer expression keywords
-          aReferenceExpr = System.Text.RegularExpressions.Regex.Escape(oExpr.Name);
+          strEscapedName = System.Text.RegularExpressions.Regex.Escape(oExpr.Name);
           // Bracket the supplying expression to enable correct formula evaluation
           String supplierExpression = String.Format("({0})", ((IExpression)oExpr).Expression);
           // Group 1 is the preceding character or the start of the string, and must not be a
@@ -1098,7 +1098,7 @@ namespace Sage.Reporting.Conversion.Line50
           // letter or ')'. For example, with name TOTAL and formula A*2, "X+TOTAL/3" becomes
           // "X+(A*2)/3", while "SUB.TOTAL" and "TOTALS" are left alone.
           oRegex = new System.Text.RegularExpressions.Regex(String.Format(
-            "([^A-Za-z.(]|^){0}([^A-Za-z)]|$)", aReferenceExpr),
+            "([^A-Za-z.(]|^){0}([^A-Za-z)]|$)", strEscapedName),
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
           // Regex.Replace already rewrites every match in one call. The loop keeps going while the
           // match taken from the earlier text still has a successor.
@@ -1257,16 +1257,16 @@ namespace Sage.Reporting.Conversion.Line50
     /// <returns>A price expression.</returns>
     private string GetPriceExpression(string strPriceListTable, string strPriceTable, string strCurrencyTable, string strStockTable)
     {
-      string strArg1 = "false";
-      string strArg2 = "0.0";
+      string strHasStaticPrices = "false";
+      string strStoredPrice = "0.0";
 
 
       // With no price-list table, the static-price flag is false and the stored price is 0.0. With
       // a price-list table, both come from the list and price tables.
       if (!string.IsNullOrEmpty(strPriceListTable))
       {
-        strArg1 = strPriceListTable +".HAS_STATIC_PRICES";
-        strArg2 = strPriceTable + ".STORED_PRICE";
+        strHasStaticPrices = strPriceListTable +".HAS_STATIC_PRICES";
+        strStoredPrice = strPriceTable + ".STORED_PRICE";
       }
 
       // The rounder text is joined in before string.Format runs, so it must contain no braces.
@@ -1282,7 +1282,7 @@ namespace Sage.Reporting.Conversion.Line50
      COMPANY.UNIT_DECIMAL_PLACE,
      " + CreateRounder(strPriceTable) + @"
   )";
-      return string.Format(strReturn, strPriceTable, strCurrencyTable, strStockTable, strArg1, strArg2);
+      return string.Format(strReturn, strPriceTable, strCurrencyTable, strStockTable, strHasStaticPrices, strStoredPrice);
     }
 
     private string GetCustomerPriceExpression(string strPriceTable, string strStockTable)
