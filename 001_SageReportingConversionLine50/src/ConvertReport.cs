@@ -1129,7 +1129,7 @@ namespace Sage.Reporting.Conversion.Line50
     }
     #endregion
 
-    #region TokenExistsInExpression
+    #region ContainsToken
     /// <summary>
     /// Determines whether a token exists in a source expression.
     /// </summary>
