@@ -60,7 +60,7 @@ namespace ConvertReports
             {
                 Application.DoEvents();
 
-                IReport report = new Report();
+                IReport report;
                 // With no username the file converts without credentials. Otherwise UID and PWD
                 // are added as attributes on the provider registered as "SageLine50v13" while
                 // Convert runs.
@@ -104,26 +104,25 @@ namespace ConvertReports
                     // The output extension follows the report type, and a type not listed keeps
                     // "report". Example: a FreeForm report read from C:\a\x.sly is saved as
                     // C:\a\x.layout.
-                    string EXT = "report";
+                    string extension = "report";
                     switch (report.ReportType)
                     {
-                        case ReportType.DataGrid: EXT = "report"; break;
-                        case ReportType.FreeForm: EXT = "layout"; break;
-                        case ReportType.Letter: EXT = "letter"; break;
-                        case ReportType.Label: EXT = "label"; break;
-                        case ReportType.Template: EXT = "template"; break;
-                        case ReportType.Form: EXT = "form"; break;
+                        case ReportType.DataGrid: extension = "report"; break;
+                        case ReportType.FreeForm: extension = "layout"; break;
+                        case ReportType.Letter: extension = "letter"; break;
+                        case ReportType.Label: extension = "label"; break;
+                        case ReportType.Template: extension = "template"; break;
+                        case ReportType.Form: extension = "form"; break;
                     }
 
                     // Only command-line runs refuse to overwrite. Runs from the window replace an
                     // existing output file.
-                    if ((_bCLI) && (File.Exists(Path.ChangeExtension(path, EXT))))
+                    if ((_bCLI) && (File.Exists(Path.ChangeExtension(path, extension))))
                     {
-                        return "File " + Path.ChangeExtension(path, EXT) + " already exists";
+                        return "File " + Path.ChangeExtension(path, extension) + " already exists";
                     }
 
-                    string newFile = path;
-                    newFile = Path.ChangeExtension(newFile, EXT);
+                    string newFile = Path.ChangeExtension(path, extension);
                     report.Flags |= ReportFlags.IsConvert;
                     Sage.Reporting.Engine.Model.ReportFile.SaveToFile(report, newFile);
                     return "Converted: " + path;
@@ -278,11 +277,6 @@ namespace ConvertReports
                     }
                     pReport.DataGroups.GroupExpression += (String.IsNullOrEmpty(pReport.DataGroups.GroupExpression) ? "" : ", ") + "CATEGORY.FLAG_ASSET_LIABILITY, NOMINAL_LEDGER.ACCOUNT_REF";
                 }
-            }
-
-            if ((pReport.DataObject != null) && (pReport.DataObject.Contains("CHART")))
-            {
-                pReport.DataObject.Contains("CAT_LIST");
             }
 
             // When both tables are joined, only split rows whose TRAN_NUMBER lies within the
@@ -465,7 +459,7 @@ namespace ConvertReports
             // RunConverts
             // 
             this.RunConverts.WorkerReportsProgress = true;
-            this.RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+            this.RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.RunConverts_DoWork);
             this.RunConverts.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.RunConverts_RunWorkerCompleted);
             this.RunConverts.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.RunConverts_ProgressChanged);
             // 
@@ -600,7 +594,7 @@ namespace ConvertReports
                     // The worker is wired by hand because InitializeComponent is never called in
                     // this mode.
                     RunConverts.WorkerReportsProgress = true;
-                    RunConverts.DoWork += backgroundWorker1_DoWork;
+                    RunConverts.DoWork += RunConverts_DoWork;
                     RunConverts.RunWorkerCompleted += RunConverts_RunWorkerCompleted;
                     RunConverts.ProgressChanged += RunConverts_ProgressChanged;
                     // The worker starts before ShowDialog. The dialog blocks here until
@@ -642,14 +636,14 @@ namespace ConvertReports
                 Password = "";
                 return;
             }
-            string pPathName = ds.Configuration.ToString();
-            string[] splits = pPathName.Split(';');
+            string configuration = ds.Configuration.ToString();
+            string[] splits = configuration.Split(';');
             foreach (string split in splits)
             {
-                string[] moresplits = split.Split('=');
-                if (moresplits.Length < 2) continue;
-                if (moresplits[0] == "UID") Username = moresplits[1];
-                if (moresplits[0] == "PWD") Password = moresplits[1];
+                string[] keyValue = split.Split('=');
+                if (keyValue.Length < 2) continue;
+                if (keyValue[0] == "UID") Username = keyValue[1];
+                if (keyValue[0] == "PWD") Password = keyValue[1];
             }
         }
 
@@ -921,7 +915,7 @@ namespace ConvertReports
             UpdateList();
         }
 
-        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private void RunConverts_DoWork(object sender, DoWorkEventArgs e)
         {
             foreach (string path in _args)
             {

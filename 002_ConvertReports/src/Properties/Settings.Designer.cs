@@ -1,4 +1,4 @@
-namespace Convertreports.Properties {
+namespace ConvertReports.Properties {
     
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
