@@ -9,12 +9,8 @@ namespace GalvoMex {
 
     private void Init()
     {
-    System.Runtime.InteropServices.UCOMIConnectionPoint tempConnectionPoint = null;
-    Guid IID_Event = new System.Guid(new byte[]
-    {
-    0xed, 0xe1, 0xd, 0xbc, 0x4, 0x61, 0xfb, 0x4a, 0x91, 0x10, 0xde, 0xff, 0x48, 0xa2, 0xaf, 0xe3});
-      m_ConnectionPointContainer.FindConnectionPoint(ref IID_Event, out tempConnectionPoint);
-      m_ConnectionPoint = (System.Runtime.InteropServices.UCOMIConnectionPoint)tempConnectionPoint;
+    Guid IID_Event = typeof(_IImportEngineEvents).GUID;
+      m_ConnectionPointContainer.FindConnectionPoint(ref IID_Event, out m_ConnectionPoint);
       m_aEventSinkHelpers = new ArrayList();
     }
     public void add_ProgressEvent(_IImportEngineEvents_ProgressEventEventHandler Delegate)
@@ -34,11 +30,11 @@ namespace GalvoMex {
       int cookie = 0;
       // Each handler gets its own sink and its own Advise call, so the cookie is kept per sink for
       // the matching Unadvise.
-      m_ConnectionPoint.Advise((object)oSink, out cookie);
+      m_ConnectionPoint.Advise(oSink, out cookie);
       oSink.m_dwCookie = cookie;
       oSink.m_ProgressEventDelegate = Delegate;
       // The sink is listed only after Advise succeeds; if Advise throws, nothing is added.
-      m_aEventSinkHelpers.Add((object)oSink);
+      m_aEventSinkHelpers.Add(oSink);
     }
     finally
     {
@@ -60,7 +56,7 @@ namespace GalvoMex {
         _IImportEngineEvents_SinkHelper oSink = (_IImportEngineEvents_SinkHelper)m_aEventSinkHelpers[index];
         // Only the first sink whose delegate equals the given one is removed. A handler added
         // twice needs two removals, and a handler with no match changes nothing.
-        if (oSink.m_ProgressEventDelegate != null && oSink.m_ProgressEventDelegate.Equals((object)Delegate))
+        if (oSink.m_ProgressEventDelegate != null && oSink.m_ProgressEventDelegate.Equals(Delegate))
         {
           m_aEventSinkHelpers.RemoveAt(index);
           m_ConnectionPoint.Unadvise(oSink.m_dwCookie);
@@ -70,8 +66,8 @@ namespace GalvoMex {
           if (count <= 1)
           {
       System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
-            m_ConnectionPoint = (System.Runtime.InteropServices.UCOMIConnectionPoint) null;
-            m_aEventSinkHelpers = (ArrayList) null;
+            m_ConnectionPoint = null;
+            m_aEventSinkHelpers = null;
             break;
           }
           else
@@ -94,7 +90,7 @@ namespace GalvoMex {
     public void Dispose()
     {
       Finalize();
-      GC.SuppressFinalize((object)this);
+      GC.SuppressFinalize(this);
     }
   }
   internal sealed partial class IDataSourceEvents_EventProvider : IDataSourceEvents_Event, IDisposable
@@ -105,12 +101,8 @@ namespace GalvoMex {
 
     private void Init()
     {
-    System.Runtime.InteropServices.UCOMIConnectionPoint tempConnectionPoint = null;
-    Guid IID_Event = new System.Guid(new byte[]
-    {
-    0x3f, 0xc6, 0x23, 0x1f, 0x39, 0x1f, 0xaf, 0x4d, 0xbd, 0xab, 0x6c, 0x84, 0xfc, 0xd3, 0x32, 0x1b});
-      m_ConnectionPointContainer.FindConnectionPoint(ref IID_Event, out tempConnectionPoint);
-      m_ConnectionPoint = (System.Runtime.InteropServices.UCOMIConnectionPoint)tempConnectionPoint;
+    Guid IID_Event = typeof(IDataSourceEvents).GUID;
+      m_ConnectionPointContainer.FindConnectionPoint(ref IID_Event, out m_ConnectionPoint);
       m_aEventSinkHelpers = new ArrayList();
     }
     public void add_Progress(IDataSourceEvents_ProgressEventHandler Delegate)
@@ -124,10 +116,10 @@ namespace GalvoMex {
       }
       IDataSourceEvents_SinkHelper oSink = new IDataSourceEvents_SinkHelper();
       int cookie = 0;
-      m_ConnectionPoint.Advise((object)oSink, out cookie);
+      m_ConnectionPoint.Advise(oSink, out cookie);
       oSink.m_dwCookie = cookie;
       oSink.m_ProgressDelegate = Delegate;
-      m_aEventSinkHelpers.Add((object)oSink);
+      m_aEventSinkHelpers.Add(oSink);
     }
     finally
     {
@@ -148,7 +140,7 @@ namespace GalvoMex {
       {
         IDataSourceEvents_SinkHelper oSink = (IDataSourceEvents_SinkHelper)m_aEventSinkHelpers[index];
         // Matching works as in the engine provider: one subscription per call.
-        if (oSink.m_ProgressDelegate != null && oSink.m_ProgressDelegate.Equals((object)Delegate))
+        if (oSink.m_ProgressDelegate != null && oSink.m_ProgressDelegate.Equals(Delegate))
         {
           m_aEventSinkHelpers.RemoveAt(index);
           m_ConnectionPoint.Unadvise(oSink.m_dwCookie);
@@ -156,8 +148,8 @@ namespace GalvoMex {
           if (count <= 1)
           {
       System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
-            m_ConnectionPoint = (System.Runtime.InteropServices.UCOMIConnectionPoint) null;
-            m_aEventSinkHelpers = (ArrayList) null;
+            m_ConnectionPoint = null;
+            m_aEventSinkHelpers = null;
             break;
           }
           else
@@ -179,7 +171,7 @@ namespace GalvoMex {
     public void Dispose()
     {
       Finalize();
-      GC.SuppressFinalize((object)this);
+      GC.SuppressFinalize(this);
     }
   }
 }
