@@ -58,7 +58,7 @@ namespace Sage.Expressions.Line50
                 // Each dictionary is copied, so the saved state does not change when totals grow
                 // after the snapshot.
                 State state = new State();
-                state.BalancesYTD = new Dictionary<int, double>(_CategoryBalancesYTD); ;
+                state.BalancesYTD = new Dictionary<int, double>(_CategoryBalancesYTD);
                 state.BalancesBF = new Dictionary<int, double>(_CategoryBalancesBF);
                 state.Balances = new Dictionary<int, double>(_CategoryBalances);
                 state.Ratio = new Dictionary<int, double>(_CategoryRatio);

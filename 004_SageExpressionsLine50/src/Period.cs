@@ -17,8 +17,7 @@ namespace Sage.Expressions.Line50
 			DateTime dateFrom = new DateTime(Convert.ToInt32(env.Fields["COMPANY.FINANCIAL_YEAR"].Value), Convert.ToInt32(env.Fields["COMPANY.START_MONTH"].Value), 1);
 			if (Period > 0 && Period < 13)
 			{
-				dateFrom = dateFrom.AddMonths(Period - 1);
-				return dateFrom;
+				return dateFrom.AddMonths(Period - 1);
 			}
 			// Only periods 1 to 12 are accepted. Period 0 (brought forward) and 13 (future) have
 			// no date.
@@ -75,41 +74,39 @@ namespace Sage.Expressions.Line50
 			double currentSum = 0;
 			if (From == 0)
 			{
-				string temp = "";
+				string field = "";
 				// Budget and prior-year sets have no brought-forward or future field, so 0 and 13
 				// add nothing for them. The range is still narrowed below.
 				if (!Prefix.Contains("PRIOR_YR_MTH") && !Prefix.Contains("BUDGET_MTH"))
 				{
 					if (Prefix.EndsWith("_MTH"))
 					{
-						temp = Prefix;
 						// Replace acts on every "_MTH" in the prefix, not only the trailing one.
-						temp = temp.Replace("_MTH", "_BF");
+						field = Prefix.Replace("_MTH", "_BF");
 					}
 					else
 					{
-						temp = Prefix + "_BF";
+						field = Prefix + "_BF";
 					}
-					currentSum += Convert.ToDouble(env.Fields[temp].Value);
+					currentSum += Convert.ToDouble(env.Fields[field].Value);
 				}
 				// Moves past period 0 so the loop never reads a "…0" field.
 				From += 1;
 			}
 			if (To == 13)
 			{
-				string temp = "";
+				string field = "";
 				if (!Prefix.Contains("PRIOR_YR_MTH") && !Prefix.Contains("BUDGET_MTH"))
 				{
 					if (Prefix.EndsWith("_MTH"))
 					{
-						temp = Prefix;
-						temp = temp.Replace("_MTH", "_FUTURE");
+						field = Prefix.Replace("_MTH", "_FUTURE");
 					}
 					else
 					{
-						temp = Prefix + "_FUTURE";
+						field = Prefix + "_FUTURE";
 					}
-					currentSum += Convert.ToDouble(env.Fields[temp].Value);
+					currentSum += Convert.ToDouble(env.Fields[field].Value);
 				}
 				// Moves below period 13 so the loop never reads a "…13" field, which the
 				// attributes do not declare.
